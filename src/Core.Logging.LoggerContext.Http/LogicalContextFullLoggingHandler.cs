@@ -69,7 +69,8 @@ namespace Core.Logging.LoggerContext.Http
                 sb.Append(header.Key).Append(": ").AppendLine(HeaderValue(header.Key, value));
 
             sb.AppendLine();
-            if (response.Content is StringContent)
+            var mediaType = response.Content.Headers.ContentType?.MediaType ?? "";
+            if (response.Content is StringContent || mediaType.StartsWith("text/") || mediaType.EndsWith("json"))
                 sb.AppendLine(await response.Content.ReadAsStringAsync());
             else
                 sb.AppendLine(Convert.ToBase64String(await response.Content.ReadAsByteArrayAsync()));

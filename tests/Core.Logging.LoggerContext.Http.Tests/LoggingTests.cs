@@ -1,5 +1,6 @@
 using System;
 using System.Net.Http;
+using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,7 +14,7 @@ namespace Core.Logging.LoggerContext.Http.Tests
         {
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
-                var response = new HttpResponseMessage { Content = request.Content };
+                var response = new HttpResponseMessage { Content = request.Content ?? JsonContent.Create(1) };
                 response.Headers.Add("Set-Cookie", "id=1");
                 return Task.FromResult(response);
             }
@@ -43,6 +44,7 @@ namespace Core.Logging.LoggerContext.Http.Tests
 
             await client.GetAsync("http://example.test/");
             Assert.Equal("GET http://example.test/\n\n", LoggerLogicalContext.Get("Request"));
+            Assert.EndsWith("\n\n1\n", LoggerLogicalContext.Get("Response"));
 
             await client.PostAsync("http://example.test/", new ByteArrayContent(new byte[] { 3 }));
             Assert.EndsWith("\n\nAw==\n", LoggerLogicalContext.Get("Request"));

@@ -63,7 +63,7 @@ namespace Core.Logging.LoggerContext.Http
         private static async Task<string> StringifyResponse(HttpResponseMessage response)
         {
             var sb = new StringBuilder();
-            sb.Append((int)response.StatusCode).Append(' ').Append(response.ReasonPhrase).Append(' ').Append("HTTP/").AppendLine(response.Version.ToString());
+            sb.Append((int)response.StatusCode).Append(' ').Append(response.ReasonPhrase).Append(" HTTP/").AppendLine(response.Version.ToString());
             foreach (var header in response.Headers)
             foreach (var value in header.Value)
                 sb.Append(header.Key).Append(": ").AppendLine(HeaderValue(header.Key, value));
